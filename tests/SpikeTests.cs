@@ -56,6 +56,14 @@ public class SpikeTests
         return timer;
     }
 
+    // Moves the cursor to a point of the form, then raises a mouse move on the form and the control.
+    static void MoveOver(Form form, Control control, Point point)
+    {
+        Cursor.Position = form.PointToScreen(point);
+        Raise(form, "OnMouseMove", MouseButtons.None);
+        Raise(control, "OnMouseMove", MouseButtons.None);
+    }
+
     static Point Centre(Control control)
     {
         return new Point(control.Left + control.Width / 2, control.Top + control.Height / 2);
@@ -128,15 +136,12 @@ public class SpikeTests
         using (Form form = Show(label))
         {
             Delegate stop = spike.DodgeControl.DragControl(label);
-            Cursor.Position = form.PointToScreen(new Point(300, 200));
-            Raise(form, "OnMouseMove", MouseButtons.None);
+            MoveOver(form, label, new Point(300, 200));
             Assert.Equal(form.PointToClient(Control.MousePosition), Centre(label));
 
             stop.DynamicInvoke();
             Point stopped = label.Location;
-            Cursor.Position = form.PointToScreen(new Point(200, 250));
-            Raise(form, "OnMouseMove", MouseButtons.None);
-            Raise(label, "OnMouseMove", MouseButtons.None);
+            MoveOver(form, label, new Point(200, 250));
             Assert.Equal(stopped, label.Location);
         }
     }
@@ -319,14 +324,12 @@ public class SpikeTests
         {
             MulticastDelegate undo = spike.DragControl.Load(toggle);
             Raise(label, "OnMouseDown", MouseButtons.Right);
-            Cursor.Position = form.PointToScreen(new Point(300, 200));
-            Raise(form, "OnMouseMove", MouseButtons.None);
+            MoveOver(form, label, new Point(300, 200));
             Assert.Equal(form.PointToClient(Control.MousePosition), Centre(label));
 
             Raise(label, "OnMouseDown", MouseButtons.Right);
             Point dropped = label.Location;
-            Cursor.Position = form.PointToScreen(new Point(200, 250));
-            Raise(form, "OnMouseMove", MouseButtons.None);
+            MoveOver(form, label, new Point(200, 250));
             Assert.Equal(dropped, label.Location);
 
             // Undo during a drag stops it and removes the right-click hook.
@@ -335,9 +338,7 @@ public class SpikeTests
             Raise(label, "OnMouseDown", MouseButtons.Right);
             Raise(label, "OnMouseDown", MouseButtons.Right);
             Point undone = label.Location;
-            Cursor.Position = form.PointToScreen(new Point(100, 300));
-            Raise(form, "OnMouseMove", MouseButtons.None);
-            Raise(label, "OnMouseMove", MouseButtons.None);
+            MoveOver(form, label, new Point(100, 300));
             Assert.Equal(undone, label.Location);
         }
     }
