@@ -56,17 +56,39 @@ public class SpikeTests
         return timer;
     }
 
-    // Moves the cursor to a point of the form, then raises a mouse move on the form and the control.
-    static void MoveOver(Form form, Control control, Point point)
+    // Moves the cursor to a point of the form, then raises a mouse move on each target.
+    static void MoveOver(Form form, Point point, params Control[] targets)
     {
         Cursor.Position = form.PointToScreen(point);
-        Raise(form, "OnMouseMove", MouseButtons.None);
-        Raise(control, "OnMouseMove", MouseButtons.None);
+        foreach (Control target in targets)
+            Raise(target, "OnMouseMove", MouseButtons.None);
     }
 
     static Point Centre(Control control)
     {
         return new Point(control.Left + control.Width / 2, control.Top + control.Height / 2);
+    }
+
+    // The code boxes run on a worker thread, each holding it until the box closes. This closes
+    // every box once its title is read, until none has come for a second (the first may take up
+    // to firstSeconds), and returns the titles.
+    static List<string> CloseBoxes(Form form, double firstSeconds)
+    {
+        List<string> titles = new List<string>();
+        DateTime quiet = DateTime.Now.AddSeconds(firstSeconds);
+        while (DateTime.Now < quiet)
+        {
+            Application.DoEvents();
+            Form box = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f != form);
+            if (box != null)
+            {
+                titles.Add(box.Text);
+                box.Invoke(new MethodInvoker(box.Close));
+                quiet = DateTime.Now.AddSeconds(1);
+            }
+            Thread.Sleep(20);
+        }
+        return titles;
     }
 
     static void LabelClicked(object sender, EventArgs e)
@@ -82,27 +104,13 @@ public class SpikeTests
         {
             MulticastDelegate undo = spike.CodeBehindControl.Load(label);
             Raise(label, "OnMouseDown", MouseButtons.Right);
-
-            // Each box holds the worker until it closes, so every box is closed once its title is
-            // read, until none has come for a second.
-            List<string> titles = new List<string>();
-            DateTime quiet = DateTime.Now.AddSeconds(5);
-            while (DateTime.Now < quiet)
-            {
-                Application.DoEvents();
-                Form box = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f != form);
-                if (box != null)
-                {
-                    titles.Add(box.Text);
-                    box.Invoke(new MethodInvoker(box.Close));
-                    quiet = DateTime.Now.AddSeconds(1);
-                }
-                Thread.Sleep(20);
-            }
+            List<string> titles = CloseBoxes(form, 5);
             Assert.Contains(titles, t => t.Contains("LabelClicked"));
             Assert.Contains(titles, t => t.Contains("MouseEventArgs"));
 
             undo.DynamicInvoke();
+            Raise(label, "OnMouseDown", MouseButtons.Right);
+            Assert.Empty(CloseBoxes(form, 1));
         }
     }
 
@@ -136,12 +144,12 @@ public class SpikeTests
         using (Form form = Show(label))
         {
             Delegate stop = spike.DodgeControl.DragControl(label);
-            MoveOver(form, label, new Point(300, 200));
+            MoveOver(form, new Point(300, 200), form);
             Assert.Equal(form.PointToClient(Control.MousePosition), Centre(label));
 
             stop.DynamicInvoke();
             Point stopped = label.Location;
-            MoveOver(form, label, new Point(200, 250));
+            MoveOver(form, new Point(200, 250), form, label);
             Assert.Equal(stopped, label.Location);
         }
     }
@@ -324,12 +332,12 @@ public class SpikeTests
         {
             MulticastDelegate undo = spike.DragControl.Load(toggle);
             Raise(label, "OnMouseDown", MouseButtons.Right);
-            MoveOver(form, label, new Point(300, 200));
+            MoveOver(form, new Point(300, 200), form);
             Assert.Equal(form.PointToClient(Control.MousePosition), Centre(label));
 
             Raise(label, "OnMouseDown", MouseButtons.Right);
             Point dropped = label.Location;
-            MoveOver(form, label, new Point(200, 250));
+            MoveOver(form, new Point(200, 250), form, label);
             Assert.Equal(dropped, label.Location);
 
             // Undo during a drag stops it and removes the right-click hook.
@@ -338,7 +346,7 @@ public class SpikeTests
             Raise(label, "OnMouseDown", MouseButtons.Right);
             Raise(label, "OnMouseDown", MouseButtons.Right);
             Point undone = label.Location;
-            MoveOver(form, label, new Point(100, 300));
+            MoveOver(form, new Point(100, 300), form, label);
             Assert.Equal(undone, label.Location);
         }
     }
