@@ -1,6 +1,5 @@
 // Stand-in for the SDILReader IL reader that src/spike.cs calls and that no registry serves.
 // It holds only the member that is called, and hands the reading on to Mono.Cecil.
-using System.Linq;
 using System.Reflection;
 using System.Text;
 using Mono.Cecil;
