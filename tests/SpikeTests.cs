@@ -100,6 +100,9 @@ public class SpikeTests
     {
         Label label = new Label { Text = "Hello" };
         label.Click += LabelClicked;
+        // An event whose handlers were all removed leaves an empty entry, which the walk passes.
+        label.MouseEnter += LabelClicked;
+        label.MouseEnter -= LabelClicked;
         using (Form form = Show(label))
         {
             MulticastDelegate undo = spike.CodeBehindControl.Load(label);
